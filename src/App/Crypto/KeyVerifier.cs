@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+
+namespace App.Crypto
+{
+    internal partial class KeyVerifier
+    {
+        /// <summary>
+        /// Keeps the JIT from inlining this method, so it always runs as its own call.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static bool VerifyEmbeddedKey(int e)
+        {
+            // Decryption runs only on the first call; afterwards wo holds the plaintext and is
+            // reused.
+            if (wo.Length == 0)
+            {
+                Assembly assembly = typeof(KeyVerifier).Assembly;
+                BinaryReader br = new BinaryReader(assembly.GetManifestResourceStream("de2f154b-c16c-4f25-b06b-1ff4f77ab9ad"));
+                br.BaseStream.Position = 0L;
+                byte[] data = br.ReadBytes((int)br.BaseStream.Length);
+
+                // Key material placeholder
+                byte[] key = new byte[32];
+                // Initialization vector placeholder
+                byte[] iv = new byte[16];
+
+                byte[] token = assembly.GetName().GetPublicKeyToken();
+                if (token != null && token.Length > 0)
+                {
+                    // Token bytes fill the odd IV slots 1, 3, ... 15 and the even slots stay zero;
+                    // a token shorter than 8 bytes throws here.
+                    for (int i = 0; i < 8; i++)
+                    {
+                        iv[i * 2 + 1] = token[i];
+                    }
+                }
+
+                SymmetricAlgorithm sa = xh();
+                sa.Mode = CipherMode.CBC;
+                ICryptoTransform ct = sa.CreateDecryptor(key, iv);
+                MemoryStream ms = new MemoryStream();
+                CryptoStream cs = new CryptoStream(ms, ct, CryptoStreamMode.Write);
+                cs.Write(data, 0, data.Length);
+                // Processes the final padded block; it throws if the data is not validly padded.
+                cs.FlushFinalBlock();
+                wo = ms.ToArray();
+                ms.Close();
+                cs.Close();
+                br.Close();
+            }
+
+            if (wn.Length == 0)
+            {
+                wn = xu(xp(typeof(KeyVerifier).Assembly).ToString());
+            }
+
+            int index = 0;
+            try
+            {
+                byte[] buffer = new byte[4];
+                // Reads four bytes at offset e as an Int32 in machine byte order, so 05 00 00 00
+                // gives 5. If e is out of range, index stays 0.
+                buffer[0] = wo[e];
+                buffer[1] = wo[e + 1];
+                buffer[2] = wo[e + 2];
+                buffer[3] = wo[e + 3];
+                index = BitConverter.ToInt32(buffer, 0);
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                // Only a value of 128 at that position passes; an out-of-range index returns
+                // false.
+                if (wn[index] == 128)
+                {
+                    return true;
+                }
+            }
+            catch
+            {
+            }
+            return false;
+        }
+    }
+}
