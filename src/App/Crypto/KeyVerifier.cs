@@ -39,7 +39,7 @@ namespace App.Crypto
                     }
                 }
 
-                SymmetricAlgorithm sa = xh();
+                SymmetricAlgorithm sa = CreateSymmetricAlgorithm();
                 sa.Mode = CipherMode.CBC;
                 ICryptoTransform ct = sa.CreateDecryptor(key, iv);
                 MemoryStream ms = new MemoryStream();

@@ -1,0 +1,43 @@
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography;
+
+namespace App.Crypto
+{
+    internal partial class KeyVerifier
+    {
+        /// <summary>
+        /// The decrypted embedded resource; empty until VerifyEmbeddedKey first fills it.
+        /// </summary>
+        private static byte[] wo = new byte[0];
+
+        /// <summary>
+        /// The bytes of this assembly's file; empty until VerifyEmbeddedKey first fills it.
+        /// </summary>
+        private static byte[] wn = new byte[0];
+
+        /// <summary>
+        /// Creates the cipher that decrypts the embedded resources.
+        /// </summary>
+        internal static SymmetricAlgorithm CreateSymmetricAlgorithm()
+        {
+            return Aes.Create();
+        }
+
+        /// <summary>
+        /// Gives the path of the assembly's file.
+        /// </summary>
+        private static string xp(Assembly assembly)
+        {
+            return assembly.Location;
+        }
+
+        /// <summary>
+        /// Reads all bytes of the file at path.
+        /// </summary>
+        private static byte[] xu(string path)
+        {
+            return File.ReadAllBytes(path);
+        }
+    }
+}
