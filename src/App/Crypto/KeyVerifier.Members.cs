@@ -9,12 +9,12 @@ namespace App.Crypto
         /// <summary>
         /// The decrypted embedded resource; empty until VerifyEmbeddedKey first fills it.
         /// </summary>
-        private static byte[] wo = new byte[0];
+        private static byte[] decryptedResource = new byte[0];
 
         /// <summary>
         /// The bytes of this assembly's file; empty until VerifyEmbeddedKey first fills it.
         /// </summary>
-        private static byte[] wn = new byte[0];
+        private static byte[] assemblyBytes = new byte[0];
 
         /// <summary>
         /// Creates the cipher that decrypts the embedded resources.

@@ -12,11 +12,11 @@ namespace App.Crypto
         /// Keeps the JIT from inlining this method, so it always runs as its own call.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool VerifyEmbeddedKey(int e)
+        internal static bool VerifyEmbeddedKey(int offset)
         {
-            // Decryption runs only on the first call; afterwards wo holds the plaintext and is
-            // reused.
-            if (wo.Length == 0)
+            // Decryption runs only on the first call; afterwards decryptedResource holds the plaintext
+            // and is reused.
+            if (decryptedResource.Length == 0)
             {
                 Assembly assembly = typeof(KeyVerifier).Assembly;
                 BinaryReader br = new BinaryReader(assembly.GetManifestResourceStream("de2f154b-c16c-4f25-b06b-1ff4f77ab9ad"));
@@ -47,27 +47,27 @@ namespace App.Crypto
                 cs.Write(data, 0, data.Length);
                 // Processes the final padded block; it throws if the data is not validly padded.
                 cs.FlushFinalBlock();
-                wo = ms.ToArray();
+                decryptedResource = ms.ToArray();
                 ms.Close();
                 cs.Close();
                 br.Close();
             }
 
-            if (wn.Length == 0)
+            if (assemblyBytes.Length == 0)
             {
-                wn = xu(xp(typeof(KeyVerifier).Assembly).ToString());
+                assemblyBytes = xu(xp(typeof(KeyVerifier).Assembly).ToString());
             }
 
             int index = 0;
             try
             {
                 byte[] buffer = new byte[4];
-                // Reads four bytes at offset e as an Int32 in machine byte order, so 05 00 00 00
-                // gives 5. If e is out of range, index stays 0.
-                buffer[0] = wo[e];
-                buffer[1] = wo[e + 1];
-                buffer[2] = wo[e + 2];
-                buffer[3] = wo[e + 3];
+                // Reads four bytes at the offset as an Int32 in machine byte order, so 05 00 00 00
+                // gives 5. If the offset is out of range, index stays 0.
+                buffer[0] = decryptedResource[offset];
+                buffer[1] = decryptedResource[offset + 1];
+                buffer[2] = decryptedResource[offset + 2];
+                buffer[3] = decryptedResource[offset + 3];
                 index = BitConverter.ToInt32(buffer, 0);
             }
             catch
@@ -78,7 +78,7 @@ namespace App.Crypto
             {
                 // Only a value of 128 at that position passes; an out-of-range index returns
                 // false.
-                if (wn[index] == 128)
+                if (assemblyBytes[index] == 128)
                 {
                     return true;
                 }
