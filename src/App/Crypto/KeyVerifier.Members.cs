@@ -1,5 +1,3 @@
-using System.IO;
-using System.Reflection;
 using System.Security.Cryptography;
 
 namespace App.Crypto
@@ -22,22 +20,6 @@ namespace App.Crypto
         internal static SymmetricAlgorithm CreateSymmetricAlgorithm()
         {
             return Aes.Create();
-        }
-
-        /// <summary>
-        /// Gives the path of the assembly's file.
-        /// </summary>
-        private static string xp(Assembly assembly)
-        {
-            return assembly.Location;
-        }
-
-        /// <summary>
-        /// Reads all bytes of the file at path.
-        /// </summary>
-        private static byte[] xu(string path)
-        {
-            return File.ReadAllBytes(path);
         }
     }
 }

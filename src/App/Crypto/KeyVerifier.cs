@@ -55,7 +55,7 @@ namespace App.Crypto
 
             if (assemblyBytes.Length == 0)
             {
-                assemblyBytes = xu(xp(typeof(KeyVerifier).Assembly).ToString());
+                assemblyBytes = File.ReadAllBytes(typeof(KeyVerifier).Assembly.Location);
             }
 
             int index = 0;
