@@ -87,7 +87,7 @@ namespace Licensing
                                 byte[] signature = licenseReader.ReadBytes(licenseReader.ReadInt32());
                                 // ReadBytes returns fewer bytes if the data is short, so
                                 // signature.Length can be less than the declared length.
-                                byte[] payload = licenseReader.ReadBytes((int)(stream.Length - 4L - (long)signature.Length));
+                                byte[] payload = licenseReader.ReadBytes((int)(stream.Length - 4L - signature.Length));
                                 licenseReader.Close();
                                 if (LicenseKeyProvider.VerifySignature(LicenseRecord.Instance, payload, signature))
                                 {
